@@ -29,6 +29,7 @@ static class Helpers
 	// programs take a relative path (an argument starting with '/' is an option).
 	public static string MakeCatalog(string dir)
 	{
+		File.Delete(Path.Combine(dir, "sample.welratix"));
 		Sql(dir, File.ReadAllText(Path.Combine(Root, "stubs", "catalog.sql")));
 		return "sample.welratix";
 	}

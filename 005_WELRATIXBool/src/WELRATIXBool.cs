@@ -142,9 +142,8 @@ namespace WELRATIXBool
 					return;
 				} 
 				
-				// Only the first character is stripped, so "//t" or "-/t" leaves "/t", which is
-				// not in switchData and is reported as unrecognized.
-				cmd=args[x].Substring(1).ToLower();
+				// All leading / and - characters are stripped, so "-/t" is read as "t".
+				cmd=args[x].TrimStart('/','-').ToLower();
 				// An unknown key makes the Hashtable return null, which matches no case and
 				// reaches default.
 				switch (switchData[cmd])
