@@ -391,12 +391,11 @@ namespace	WelratixThumbnailTool
 					byte[] val = new byte[cols];
 					reader.GetBytes(5, 0, val, 0, (int)cols);
 					ArrayList ids = ImageFolders.DecodeFolders(val);
-					// The array is filled from its end, so img.folders holds the folders in
-					// reverse of the decoded order.
-					int i = ids.Count;
-					img.folders = new Folder[i];
+					// The array is filled in the decoded order.
+					int i = 0;
+					img.folders = new Folder[ids.Count];
 					foreach (int id in ids)
-						img.folders[--i] = (Folder)folders[id];
+						img.folders[i++] = (Folder)folders[id];
 				}
 			}
 			finally

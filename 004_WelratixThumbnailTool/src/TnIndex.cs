@@ -264,8 +264,8 @@ namespace	WelratixThumbnailTool
 				if (rdr.ReadUInt32() != 0)
 				{
 					StringBuilder hamb = new StringBuilder();
-					// Characters are read up to, but not including, a space.
-					while(rdr.PeekChar() != (int)' ')
+					// Characters are read up to, but not including, the terminating NUL.
+					while(rdr.PeekChar() != 0)
 					{
 						hamb.Append(rdr.ReadChar());
 					}
