@@ -3,7 +3,7 @@
 # Safe to run again: it installs only what is missing.
 set -euo pipefail
 cd "$(dirname "$0")"
-packages="mono-complete unixodbc libsqliteodbc sqlite3 gcc libc6-dev exiv2"
+packages="mono-complete unixodbc libsqliteodbc sqlite3 gcc libc6-dev exiv2 xvfb xauth"
 missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
   apt-get update -q
