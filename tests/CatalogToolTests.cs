@@ -38,6 +38,13 @@ public class CatalogToolTests
 	}
 
 	[Fact]
+	public void UnformattedWithSemicolonsAndEditedPaths()
+	{
+		Assert.Contains("C:\\Photos\\Edited\\eiffel.jpg;1;photo;online;2003-07-04 09:05:00;\"The tower\";\"Paris\";\"Family\";\"Favorites\"\n",
+			Tool("/if-print /ed /uf /ss " + Helpers.MakeCatalog(dir)));
+	}
+
+	[Fact]
 	public void IfDumpStrandedListsOnlyFoldersNoLongerInTheCatalog()
 	{
 		string output = Tool("/if-dump /strnd \"" + Helpers.MakeCatalog(dir) + "\"");

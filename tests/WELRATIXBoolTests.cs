@@ -77,6 +77,14 @@ public class WELRATIXBoolTests
 	}
 
 	[Fact]
+	public void TablesAreRebuiltOnRb()
+	{
+		Assert.Contains("Building relational tables", Bool("", "exit;"));
+		Assert.DoesNotContain("Building", Helpers.Run("WELRATIXBool.exe", "sample.welratix", dir, "exit;"));
+		Assert.Contains("Building relational tables", Helpers.Run("WELRATIXBool.exe", "/rb sample.welratix", dir, "exit;"));
+	}
+
+	[Fact]
 	public void ExitEndsWithoutAQuery()
 	{
 		string output = Bool("", "exit;");
