@@ -149,11 +149,9 @@ namespace WELRATIXUtils
 						string path = Text(reader, 4);
 						if (!Edits || path.Length == 0)
 							path = Text(reader, 3);
-						byte[] folders = new byte[reader.GetBytes(7, 0, null, 0, 0)];
-						reader.GetBytes(7, 0, folders, 0, folders.Length);
 						// Stored full paths have doubled backslashes
 						if (!cb(reader.GetInt32(0), reader.GetInt32(1), Text(reader, 2), path.Replace("\\\\", "\\"),
-							Text(reader, 5), reader.GetInt32(6) != 0 ? "offline" : "online", ImageFolders.DecodeFolders(folders)))
+							Text(reader, 5), reader.GetInt32(6) != 0 ? "offline" : "online", ImageFolders.DecodeFolders(General.ReadBlob(reader, 7))))
 							break;
 					}
 				}

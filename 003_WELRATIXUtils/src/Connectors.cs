@@ -60,6 +60,33 @@ namespace WELRATIXUtils
 			}
 		}
 
+		// Runs a query over an id range (its two ? parameters) and hands on each row until told to stop
+		internal static void ReadRange(IConnector connect, string sql, int start, int end, Func<IDataReader, bool> row)
+		{
+			using (IDbConnection conn = connect.NewConnection())
+			using (IDbCommand cmd = conn.CreateCommand())
+			{
+				cmd.CommandText = sql;
+				AddParameters(cmd, start, end);
+				conn.Open();
+				using (IDataReader reader = cmd.ExecuteReader())
+				{
+					while (reader.Read() && row(reader))
+					{
+					}
+				}
+			}
+		}
+
+		// A BLOB column's bytes. IsDBNull must not be asked first: through ODBC it reads the
+		// column as text, and GetBytes then fails.
+		internal static byte[] ReadBlob(IDataReader reader, int ordinal)
+		{
+			byte[] data = new byte[reader.GetBytes(ordinal, 0, null, 0, 0)];
+			reader.GetBytes(ordinal, 0, data, 0, data.Length);
+			return data;
+		}
+
 		// Adds the values as positional (?) parameters, in order.
 		internal static void AddParameters(IDbCommand cmd, params object[] values)
 		{

@@ -42,24 +42,13 @@ namespace WELRATIXUtils
 		// Reports the folders with ids from start to end, in id order, with their decoded and raw attributes.
 		public void EnumAttributes(AttributesDelegate cb, object param, int start, int end)
 		{
-			using (IDbConnection conn = connect.NewConnection())
-			using (IDbCommand cmd = conn.CreateCommand())
+			General.ReadRange(connect, "SELECT fFolderId, fFolderAttributes FROM FolderTable " +
+				"WHERE fFolderId >= ? AND fFolderId <= ? ORDER BY fFolderId;", start, end, delegate(IDataReader reader)
 			{
-				cmd.CommandText = "SELECT fFolderId, fFolderAttributes FROM FolderTable " +
-					"WHERE fFolderId >= ? AND fFolderId <= ? ORDER BY fFolderId;";
-				General.AddParameters(cmd, start, end);
-				conn.Open();
-				using (IDataReader reader = cmd.ExecuteReader())
-				{
-					while (reader.Read())
-					{
-						byte[] raw = new byte[4];
-						reader.GetBytes(1, 0, raw, 0, raw.Length);
-						if (!cb(param, reader.GetInt32(0), (FolderType)raw[0], (FolderCategory)raw[1], raw))
-							return;
-					}
-				}
-			}
+				byte[] raw = new byte[4];
+				reader.GetBytes(1, 0, raw, 0, raw.Length);
+				return cb(param, reader.GetInt32(0), (FolderType)raw[0], (FolderCategory)raw[1], raw);
+			});
 		}
 	}
 
@@ -79,24 +68,11 @@ namespace WELRATIXUtils
 		// Reports every image with an id from start to end, in id order, those without folders too.
 		public void EnumFolders(FoldersDelegate cb, object param, int start, int end)
 		{
-			using (IDbConnection conn = connect.NewConnection())
-			using (IDbCommand cmd = conn.CreateCommand())
+			General.ReadRange(connect, "SELECT fImageId, fFolderInfoArray FROM ImageTable " +
+				"WHERE fImageId >= ? AND fImageId <= ? ORDER BY fImageId;", start, end, delegate(IDataReader reader)
 			{
-				cmd.CommandText = "SELECT fImageId, fFolderInfoArray FROM ImageTable " +
-					"WHERE fImageId >= ? AND fImageId <= ? ORDER BY fImageId;";
-				General.AddParameters(cmd, start, end);
-				conn.Open();
-				using (IDataReader reader = cmd.ExecuteReader())
-				{
-					while (reader.Read())
-					{
-						byte[] data = new byte[reader.GetBytes(1, 0, null, 0, 0)];
-						reader.GetBytes(1, 0, data, 0, data.Length);
-						if (!cb(param, reader.GetInt32(0), DecodeFolders(data)))
-							return;
-					}
-				}
-			}
+				return cb(param, reader.GetInt32(0), DecodeFolders(General.ReadBlob(reader, 1)));
+			});
 		}
 
 		// The array holds 32-bit little-endian folder ids; zeros are empty slots.
