@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 using ElvoTo;
 using Xunit;
@@ -10,6 +11,8 @@ public class CompletionBoxTests
 		public Box()
 		{
 			SetNames(new[] { "Paris", "London", "Places", "Family" });
+			// As in the example: a TextBox gets Tab through AcceptsTab only when it is multiline.
+			Multiline = true;
 			CreateControl();
 		}
 
@@ -22,12 +25,25 @@ public class CompletionBoxTests
 
 		public string Press(params Keys[] keys)
 		{
+			// Tab comes as the window messages a key press brings, WM_KEYDOWN then WM_CHAR. Mono takes
+			// Shift from the keyboard state, not the message, so Shift+Tab calls OnKeyDown itself.
 			foreach (Keys key in keys)
 			{
-				OnKeyDown(new KeyEventArgs(key));
-				OnKeyPress(new KeyPressEventArgs('\t'));
+				if ((key & Keys.Shift) != 0)
+				{
+					OnKeyDown(new KeyEventArgs(key));
+					continue;
+				}
+				Send(0x100, (int)key);
+				Send(0x102, '\t');
 			}
 			return Text;
+		}
+
+		public void Send(int message, int wParam)
+		{
+			Message m = Message.Create(Handle, message, (IntPtr)wParam, IntPtr.Zero);
+			WndProc(ref m);
 		}
 	}
 
@@ -50,6 +66,11 @@ public class CompletionBoxTests
 	{
 		Assert.Equal("\"Places\"", new Box().Type("p", 1, Keys.Tab | Keys.Shift));
 		Assert.Equal("\"Paris\"", new Box().Type("p", 1, Keys.Tab | Keys.Shift, Keys.Tab | Keys.Shift));
+		// The key typed next is not lost.
+		Box box = new Box();
+		box.Type("p", 1, Keys.Tab | Keys.Shift);
+		box.Send(0x102, 'x');
+		Assert.Equal("\"Places\"x", box.Text);
 	}
 
 	[Fact]

@@ -23,7 +23,7 @@ namespace ElvoTo {
     private int wStart = 0, wEnd = 0;
     private int idxStart = 0, idxEnd = 0,idx=0;
     private int lastSel = 0;
-    private bool changed = true, eatNext = false, ignoreChange = false;
+    private bool changed = true, ignoreChange = false;
 
     private string find;
 
@@ -90,7 +90,8 @@ namespace ElvoTo {
     }
     protected override void OnKeyDown(KeyEventArgs ke) {
       if (ke.KeyCode == Keys.Tab) {
-	eatNext = true;
+	// Keeps the Tab from the TextBox and from KeyPress, so no tab is inserted.
+	ke.SuppressKeyPress = true;
 	Matcher binsr = new Matcher();
 	// Tab is refused when text is selected, the cursor is at the start, or the box is empty, so
 	// the search below always has at least one character to its left.
@@ -178,15 +179,6 @@ namespace ElvoTo {
       wEnd = wStart+names[idx].orig.Length+1;
       SelectionLength = 0;
       SelectionStart = lastSel = wEnd+1;      
-    }
-
-    protected override void OnKeyPress(KeyPressEventArgs ke) {
-      // Swallows the character produced by the Tab just handled, so no tab is inserted.
-      if (eatNext) {
-	ke.Handled = true;
-	eatNext = false;
-      } else
-	base.OnKeyPress(ke);
     }
 
     /// <summary>
