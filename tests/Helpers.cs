@@ -60,9 +60,14 @@ static class Helpers
 			if (input != null)
 				p.StandardInput.Write(input);
 			p.StandardInput.Close();
-			string output = p.StandardOutput.ReadToEnd();
-			p.WaitForExit();
-			return output + err.Result;
+			var output = p.StandardOutput.ReadToEndAsync();
+			// A program that hangs fails its test instead of stalling the run.
+			if (!p.WaitForExit(60000))
+			{
+				p.Kill();
+				return output.Result + err.Result + "\n**timed out";
+			}
+			return output.Result + err.Result;
 		}
 	}
 }

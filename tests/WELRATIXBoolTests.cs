@@ -92,6 +92,19 @@ public class WELRATIXBoolTests
 		Assert.DoesNotContain("error", output);
 	}
 
+	[Fact]
+	public void TerminalSessionGoesOnAfterAnError()
+	{
+		// script gives the README's interactive command a terminal; TERM=xterm is the user's own.
+		string exe = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "WELRATIXBool.exe");
+		Helpers.MakeCatalog(dir);
+		string output = Helpers.Exec("env", "TERM=xterm script -qec \"TERM=dumb MONO_IOMAP=all mono '" + exe + "' sample.welratix\" /dev/null",
+			dir, "Rome;\nParis;\nexit;\n").Replace("\r", "");
+		Assert.Contains("\"Rome\" is not a tag or collection", output);
+		Assert.Contains("eiffel.jpg,C:\\Photos\\eiffel.jpg,\"The tower\",online\nstreet.avi,", output);
+		Assert.DoesNotContain("timed out", output);
+	}
+
 	// The rules beneath: the lexer's tokens and the operators' precedence
 	[Fact]
 	public void LexerGivesTokensAndStopsAfterTheSemicolon()
