@@ -26,6 +26,10 @@ public class CatalogToolTests
 		string output = Tool("/fa-dump 9 \"" + Helpers.MakeCatalog(dir) + "\"");
 		Assert.Contains("\"Favorites\",   9,   128,     0,     0,     5, 10000000-00000000-00000000-00000101", output);
 		Assert.DoesNotContain("\"Places\"", output);
+		// A catalog whose name starts with a digit is not read as a range.
+		File.Copy(Path.Combine(dir, "sample.welratix"), Path.Combine(dir, "2004.welratix"));
+		Assert.Contains("\"Favorites\",   9,   128,", Tool("/fa-dump 2004.welratix"));
+		Assert.Contains("\"Favorites\",   9,   128,", Tool("/fa-dump 9 2004.welratix"));
 	}
 
 	[Fact]

@@ -152,7 +152,7 @@ namespace WELRATIXTool
                     // Numbers that follow /tp or /rb are consumed and thrown away. Each call also
                     // resets the range to 0..Int32.MaxValue, so a range never carries over to the
                     // next option.
-                    GetRange(args, ref i, out range_start, out range_end);
+                    GetRange(args, scan, ref i, out range_start, out range_end);
 
                     switch (arg)
                     {
@@ -337,15 +337,15 @@ namespace WELRATIXTool
             Console.WriteLine("Example: psatool /if-print 0 100 /xml \"My Catalog.welratix\"");
         }
 
-        // Parse an optional range
-        static void GetRange(string[] args, ref int pos, out int start, out int end)
+        // Parse an optional range from the first scan arguments, which leave out the catalog
+        static void GetRange(string[] args, int scan, ref int pos, out int start, out int end)
         {
             start = 0;
             end = Int32.MaxValue;
 
             // An empty argument would make args[pos][0] throw, so only non-empty tokens reach this
             // test in practice.
-            if (args.Length <= pos)
+            if (scan <= pos)
                 return;
 
             // Start must be a number
@@ -356,7 +356,7 @@ namespace WELRATIXTool
             // catch in Main reports it as an error.
             start = Int32.Parse(args[pos++]);
 
-            if (args.Length <= pos)
+            if (scan <= pos)
                 return;
 
             // End must be a number
