@@ -239,11 +239,11 @@ namespace	WelratixThumbnailTool
 
 			// Create a thumbnail file
 			string path = "tnx\\" + file + ".jpg";
+			// GetThumbnailData throws if the JPEG markers do not match. The file is not created
+			// then, and the exception reaches Main.
+			byte[] tnbyte = tnIndex.GetThumbnailData(tni);
 			// File.Create overwrites a file of the same name left by an earlier run.
 			FileStream fpout = File.Create(path);
-			// GetThumbnailData throws if the JPEG markers do not match. The file is already
-			// created at that point, and the exception reaches Main.
-			byte[] tnbyte = tnIndex.GetThumbnailData(tni);
 			fpout.Write(tnbyte, 0, tnbyte.Length);
 			fpout.Close();
 

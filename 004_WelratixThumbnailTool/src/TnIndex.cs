@@ -214,7 +214,10 @@ namespace	WelratixThumbnailTool
 			// If the header doesn't match what WELRATIX expects a cache file to contain,
 			// then we have an invalid file
 			if (magic != 2 || bsize != 32 || tsize != 16 || dblocks != 1)
+			{
+				fs.Close();
 				throw new ApplicationException(String.Format("**File \"{0}\" is not a thumbnail cache", cache));
+			}
 
 			// Read the blocks
 			for (uint next = 32; next != 0; next = ReadBlock(next))
