@@ -106,10 +106,10 @@ namespace ElvoTo {
 	  // find string chars to left of cursor
 	  int quotes = 0;
 	  for(int i =0;i < SelectionStart;i++) {
-	    if (Text[i] == '"' || Text[i] == '\'') 
+	    if (Text[i] == '"') 
 	      quotes++;
 	  }
-	  // An odd count of quote characters before the cursor means it sits inside a quoted name, so
+	  // An odd count of double quotes before the cursor means it sits inside a quoted name, so
 	  // the word ends at a double quote rather than a space.
 	  char beforequote = (quotes%2)==0 ? ' ' : '"';
 	  if (Text[SelectionStart-1] == '"' || Text[SelectionStart-1] == beforequote) {
@@ -118,7 +118,7 @@ namespace ElvoTo {
 	  }
 	  quotes = 0;
 	  for(int i = SelectionStart; i <Text.Length;i++) {
-	    if (Text[i] == '"' || Text[i] == '\'') 
+	    if (Text[i] == '"') 
 	      quotes++;
 	  }
 	  char afterquote = (quotes%2)==0 ? ' ' : '"';
