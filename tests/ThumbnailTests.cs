@@ -40,6 +40,9 @@ public class ThumbnailTests
 	{
 		Tnx("/w 160 80 " + MakeCache());
 		Assert.Equal(new[] { "1-160.jpg", "1-80.jpg", "2-160.jpg", "2-80.jpg" }, Written().OrderBy());
+		// A cache whose name starts with a digit is not read as a width.
+		File.Copy(Path.Combine(dir, "tn.cache"), Path.Combine(dir, "2004.cache"));
+		Assert.Contains("Wrote 2 thumbnails", Tnx("/w 160 2004.cache"));
 	}
 
 	[Fact]

@@ -627,7 +627,7 @@ namespace	WelratixThumbnailTool
 							return false;
 						}
 						// GetWidths reads as many numeric arguments as follow /w.
-						GetWidths(args, ref j);
+						GetWidths(args, i, ref j);
 						if (widths.Count == 0)
 						{
 							Console.Error.WriteLine("**One or more width parameters is needed with the /w option");
@@ -653,13 +653,13 @@ namespace	WelratixThumbnailTool
 
 		/// <summary>
 		/// Reads the widths that follow /w until it reaches a non-numeric argument or the end of
-		/// the list, and builds the "width 320, 160" wording.
+		/// the first scan arguments, which leave out the files, and builds the "width 320, 160" wording.
 		/// </summary>
-		private static void GetWidths(string[] args, ref int pos)
+		private static void GetWidths(string[] args, int scan, ref int pos)
 		{
 			// Only the first character is tested. UInt32.Parse then needs the whole argument to be
 			// a number.
-			while(pos < args.Length && Char.IsNumber(args[pos], 0))
+			while(pos < scan && Char.IsNumber(args[pos], 0))
 			{
 				widths.Add(UInt32.Parse(args[pos]));
 
