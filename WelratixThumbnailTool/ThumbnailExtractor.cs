@@ -193,7 +193,7 @@ namespace	WelratixThumbnailTool
 					pos.X -= 7;
 					WinConsole.CursorPosition = pos;
 					// For example, 60 of 200 groups gives 30, printed as "%30 ".
-					perc = (int)(((float)i / (float)tnIndex.Count) * 100);
+					perc = (int)(((float)i / tnIndex.Count) * 100);
 					// The spinner character changes only once per update, because i / 30 goes up
 					// by one every 30 groups.
 					Console.Write("{0}  %{1,-3}", spinner[(i / 30) % spinner.Length], perc);
@@ -387,9 +387,9 @@ namespace	WelratixThumbnailTool
 					// 4. Put the Folder object pointers in a Folder[]
 					// array that is the exact same length of the
 					// ArrayList so we can go through it in the same order
-					long cols = reader.GetBytes(5, 0, null, 0, 0);
-					byte[] val = new byte[cols];
-					reader.GetBytes(5, 0, val, 0, (int)cols);
+					long length = reader.GetBytes(5, 0, null, 0, 0);
+					byte[] val = new byte[length];
+					reader.GetBytes(5, 0, val, 0, (int)length);
 					ArrayList ids = ImageFolders.DecodeFolders(val);
 					// The array is filled in the decoded order.
 					int i = 0;
@@ -419,8 +419,7 @@ namespace	WelratixThumbnailTool
 			if (!reader.IsDBNull(ordinal))
 			{
 				string result = reader.GetString(ordinal);
-				// A new char[1] holds a single '\0', so this strips trailing NUL characters.
-				result = result.TrimEnd(new char[1]);
+				result = result.TrimEnd('\0');
 				// Empty or all-NUL values come back as null, which callers test for.
 				if (result.Length > 0)
 					return result;
@@ -473,11 +472,9 @@ namespace	WelratixThumbnailTool
 						reader.GetByte(5);
 
 					// New date and import folder handling
-					FolderAttributes.FolderCategory fc = (FolderAttributes.FolderCategory)
-						reader.GetByte(5);
 					// Some categories get a display name built from the stored name and date,
 					// because their stored name alone is not descriptive.
-					switch (fc)
+					switch (f.category)
 					{
 						case FolderAttributes.FolderCategory.FC_DAYNOTE:
 							f.name = "Day Note";
@@ -485,7 +482,7 @@ namespace	WelratixThumbnailTool
 						case FolderAttributes.FolderCategory.FC_IMPORTS:
 							// Import folders with a blank, or all-NUL, name are labelled "Import
 							// (<date>)" instead.
-							string name = reader.GetString(1).TrimEnd(new char[1]);
+							string name = reader.GetString(1).TrimEnd('\0');
 							if (name.Length < 1)
 								f.name = "Import (" + reader.GetDateTime(3) + ")";
 							else

@@ -101,8 +101,7 @@ namespace	WelratixThumbnailTool
 			{
 				// Our tag has only a short range, so we calculate a hash by
 				// concatenating the width and size
-				int hash = ((int)width << 16) | ((int)size);
-				return hash;
+				return ((int)width << 16) | (int)size;
 			}
 
 			public override bool Equals(Object obj)
@@ -191,7 +190,7 @@ namespace	WelratixThumbnailTool
 					// Each Current hands out a fresh copy of the group, so enumerating callers
 					// cannot change the index through it.
 					TnGroupPriv current = (TnGroupPriv)iter.Value;
-					return (object)new TnGroupPriv(current);
+					return new TnGroupPriv(current);
 				}
 			}
 		}
@@ -266,18 +265,18 @@ namespace	WelratixThumbnailTool
 				// Skip null records
 				if (rdr.ReadUInt32() != 0)
 				{
-					StringBuilder hamb = new StringBuilder();
+					StringBuilder tag = new StringBuilder();
 					// Characters are read up to, but not including, the terminating NUL.
 					while(rdr.PeekChar() != 0)
 					{
-						hamb.Append(rdr.ReadChar());
+						tag.Append(rdr.ReadChar());
 					}
-					// The tag is split into "version" and "value". tags[1] is used as the
+					// The tag is split into "version" and "value". tokens[1] is used as the
 					// thumbnail width.
-					string[] tags = hamb.ToString().Split('+');
+					string[] tokens = tag.ToString().Split('+');
 
 					// No need for "version" token
-					uint id = UInt32.Parse(tags[1]);
+					uint width = UInt32.Parse(tokens[1]);
 
 					// Read the image id from the record
 					fs.Seek(offset + 36, SeekOrigin.Begin);
@@ -288,7 +287,7 @@ namespace	WelratixThumbnailTool
 					uint tnoffset = rdr.ReadUInt32();
 					uint tnsize = rdr.ReadUInt32();
 
-					TnInstancePriv tn = new TnInstancePriv(id, tnoffset, tnsize);
+					TnInstancePriv tn = new TnInstancePriv(width, tnoffset, tnsize);
 					TnGroupPriv group = null;
 
 					// Create the group if it doesn't exist yet
