@@ -14,19 +14,13 @@ namespace WELRATIXUtils
 			FAT_DEFAULT = 0
 		}
 
-		// The FC_ names are the same categories under the names that the thumbnail tool uses.
 		public enum FolderCategory : byte
 		{
 			DayNote = 1,
 			Import = 2,
 			Roll = 3,
 			Group = 4,
-			Share = 5,
-			FC_DAYNOTE = DayNote,
-			FC_IMPORTS = Import,
-			FC_SMARTREL_RW = Roll,
-			FC_SMARTREL_RO = Group,
-			FC_CALENDARSHARED = Share
+			Share = 5
 		}
 
 		// Called once per folder; returning false stops the enumeration.

@@ -476,10 +476,10 @@ namespace	WelratixThumbnailTool
 					// because their stored name alone is not descriptive.
 					switch (f.category)
 					{
-						case FolderAttributes.FolderCategory.FC_DAYNOTE:
+						case FolderAttributes.FolderCategory.DayNote:
 							f.name = "Day Note";
 							break;
-						case FolderAttributes.FolderCategory.FC_IMPORTS:
+						case FolderAttributes.FolderCategory.Import:
 							// Import folders with a blank, or all-NUL, name are labelled "Import
 							// (<date>)" instead.
 							string name = reader.GetString(1).TrimEnd('\0');
@@ -488,12 +488,12 @@ namespace	WelratixThumbnailTool
 							else
 								f.name = reader.GetString(1);
 							break;
-						case FolderAttributes.FolderCategory.FC_SMARTREL_RW:
-						case FolderAttributes.FolderCategory.FC_SMARTREL_RO:
+						case FolderAttributes.FolderCategory.Roll:
+						case FolderAttributes.FolderCategory.Group:
 							f.name = reader.GetString(1) + " (" +
 								reader.GetDateTime(3) + ")";
 							break;
-						case FolderAttributes.FolderCategory.FC_CALENDARSHARED:
+						case FolderAttributes.FolderCategory.Share:
 							f.name = reader.GetString(1) + " (Email Share)";
 							break;
 						default:

@@ -119,6 +119,6 @@ public class CatalogToolTests
 		FolderAttributes attributes = new Normalizer(new OdbcConnector(Path.Combine(dir, Helpers.MakeCatalog(dir)))).FolderAttributes;
 		ArrayList seen = new ArrayList();
 		attributes.EnumAttributes((param, fid, type, cat, raw) => { seen.Add(fid + ":" + (int)type + ":" + cat); return true; }, null, 8, 9);
-		Assert.Equal(new object[] { "8:0:" + FolderAttributes.FolderCategory.FC_CALENDARSHARED, "9:5:0" }, seen.ToArray());
+		Assert.Equal(new object[] { "8:0:Share", "9:5:0" }, seen.ToArray());
 	}
 }
