@@ -477,7 +477,7 @@ namespace WELRATIXTool
             // is, so a value outside 0..3 prints as a bare number.
             if (imageType == 16 || imageType == 32) imageType = 0;
             TypeNames t = (TypeNames)imageType;
-            string isOffline = reader.GetInt32(4) != 0 ? "offline" : "online";
+            string state = reader.GetInt32(4) != 0 ? "offline" : "online";
             string caption = reader.GetString(2);
             string date = reader.GetDateTime(5).ToString("yyyy-MM-dd HH:mm:ss");
 
@@ -487,7 +487,7 @@ namespace WELRATIXTool
                 xmlWriter.WriteAttributeString("name", filePath);
                 xmlWriter.WriteAttributeString("id", id.ToString());
                 xmlWriter.WriteAttributeString("type", t.ToString());
-                xmlWriter.WriteAttributeString("state", isOffline);
+                xmlWriter.WriteAttributeString("state", state);
                 xmlWriter.WriteAttributeString("date", date);
                 xmlWriter.WriteAttributeString("caption", caption);
 
@@ -541,12 +541,12 @@ namespace WELRATIXTool
                 if (unformated)
                 {
                     System.Console.Write("{1}{0}{2}{0}{3}{0}{4}{0}{5}{0}{6}",
-                        separator, filePath, id, t.ToString(), isOffline, date, "\"" + caption + "\"");
+                        separator, filePath, id, t.ToString(), state, date, "\"" + caption + "\"");
                 }
                 else
                 {
                     System.Console.Write("{1,38}{0} {2,3}{0} {3,8}{0} {4,7}{0} {5,19}{0} {6,7}",
-                        separator, filePath, id, t.ToString(), isOffline, date, "\"" + caption + "\"");
+                        separator, filePath, id, t.ToString(), state, date, "\"" + caption + "\"");
                 }
 
                 // Walk through all folders
@@ -681,7 +681,7 @@ namespace WELRATIXTool
 
             // Get image type, state and date
             int imageType = reader.GetInt32(3);
-            string isOffline = reader.GetInt32(4) != 0 ? "offline" : "online";
+            string state = reader.GetInt32(4) != 0 ? "offline" : "online";
             string caption = reader.GetString(2);
             string date = reader.GetDateTime(5).ToString("yyyy-MM-dd HH:mm:ss");
 
@@ -693,7 +693,7 @@ namespace WELRATIXTool
                 // The dump gives the raw numeric type without the 16/32 mapping used when
                 // printing.
                 xmlWriter.WriteAttributeString("type", imageType.ToString());
-                xmlWriter.WriteAttributeString("state", isOffline);
+                xmlWriter.WriteAttributeString("state", state);
                 xmlWriter.WriteAttributeString("date", date);
                 xmlWriter.WriteAttributeString("caption", caption);
 
@@ -748,12 +748,12 @@ namespace WELRATIXTool
                 if (unformated)
                 {
                     System.Console.Write("{1}{0}{2}{0}{3}{0}{4}{0}{5}{0}{6}",
-                        separator, filePath, id, imageType, isOffline, date, "\"" + caption + "\"");
+                        separator, filePath, id, imageType, state, date, "\"" + caption + "\"");
                 }
                 else
                 {
                     System.Console.Write("{1,38}{0} {2,3}{0} {3,8}{0} {4,7}{0} {5,19}{0} {6,7}",
-                        separator, filePath, id, imageType, isOffline, date, "\"" + caption + "\"");
+                        separator, filePath, id, imageType, state, date, "\"" + caption + "\"");
                 }
 
                 // Walk through all folders
@@ -1092,7 +1092,7 @@ namespace WELRATIXTool
                     f.category = (WELRATIXUtils.FolderAttributes.FolderCategory)reader.GetByte(5);
 
                     // Create a title
-                    switch ((WELRATIXUtils.FolderAttributes.FolderCategory)reader.GetByte(5))
+                    switch (f.category)
                     {
                         case WELRATIXUtils.FolderAttributes.FolderCategory.DayNote:
                             f.name = "Day Note";
