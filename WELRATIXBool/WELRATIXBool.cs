@@ -64,25 +64,6 @@ namespace WELRATIXBool
 			bool parsed=false;
 			string cmd;
 			TimeSpan queryTime=TimeSpan.Zero;
-			//build a switch statement from this hashtable
-			Hashtable switchData = new Hashtable(StringComparer.OrdinalIgnoreCase) {
-                { "rb", 0 },
-                { "t", 1 },
-                { "sql", 2 },
-                { "ss", 3 },
-                { "c", 4 },
-                { "im", 5 },
-                { "vi", 6 },
-                { "au", 7 },
-                { "cr", 8 },
-                { "xml", 9 },
-                { "ed", 10 },
-                { "oledb", 11 },
-                { "off", 12 },
-                { "on", 13 },
-                { "help", 14 },
-                { "?", 15 }
-            };
 			//parse the command line first
 			string inputCatFile=null;
 			int argsLen=args.Length;
@@ -144,54 +125,52 @@ namespace WELRATIXBool
 				
 				// All leading / and - characters are stripped, so "-/t" is read as "t".
 				cmd=args[x].TrimStart('/','-').ToLower();
-				// An unknown key makes the Hashtable return null, which matches no case and
-				// reaches default.
-				switch (switchData[cmd])
+				switch (cmd)
 				{
-					case 0: //"rb":
+					case "rb":
 						rebuild=true;
 						break;
-					case 1: //"t":
+					case "t":
 						showTree=true;
 						break;
-					case 2: //"sql":
+					case "sql":
 						showSql=true;
 						break;
-					case 3: //"ss":
+					case "ss":
 						// /ss switches every field separator, header included, to a semicolon.
 						separator=";";
 						break;
-					case 4: //"c":
+					case "c":
 						showCount=true;
 						break;
 					// Any media switch turns off allMedia, and the chosen types add up; /im /vi
 					// selects both stills and videos.
-					case 5: //"im":
+					case "im":
 						stills=true;
 						allMedia=false;
 						break;
-					case 6: //"vi":
+					case "vi":
 						videos=true;
 						allMedia=false;
 						break;
-					case 7: //"au":
+					case "au":
 						audio=true;
 						allMedia=false;
 						break;
-					case 8: //"cr":
+					case "cr":
 						creations=true;
 						allMedia=false;
 						break;
-					case 9: //"xml":
+					case "xml":
 						showXml=true;
 						break;
-					case 10: //"ed":
+					case "ed":
 						showEdits=true;
 						break;
-					case 11: //"oledb":
+					case "oledb":
 						useOledb=true;
 						break;
-					case 12: //"off":
+					case "off":
 						// offline starts true and only /on clears it, so seeing it false here
 						// means /on was already given; the same holds the other way for /on.
 						if(!offline) {
@@ -201,7 +180,7 @@ namespace WELRATIXBool
 						}
 						online=false;
 						break;
-					case 13: //"on":
+					case "on":
 						if(!online) {
 							Console.Error.WriteLine("**Can not use /off and /on options together");
 							PrintUsage();
@@ -209,8 +188,8 @@ namespace WELRATIXBool
 						}
 						offline=false;
 						break;
-					case 14: //"help":
-					case 15: //"?":
+					case "help":
+					case "?":
 						PrintUsage();
 						return;
 					default:
