@@ -12,7 +12,7 @@ namespace ElvoTo {
 
     public enum MessageBeepType
     {
-      Default = 0-1,
+      Default = -1,
       Ok = 0x00000000,
       Error = 0x00000010,
       Question = 0x00000020,

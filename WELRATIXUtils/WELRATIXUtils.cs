@@ -388,7 +388,7 @@ antlr.collections.AST  tag_AST = null;
 	{
 		// The largest token type is HEX_DIGIT (16), so node types up to that value are registered
 		// with the factory.
-		factory.setMaxNodeType(16);
+		factory.setMaxNodeType(HEX_DIGIT);
 	}	
 	}
 	
